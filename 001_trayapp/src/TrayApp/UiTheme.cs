@@ -57,13 +57,13 @@ internal static class UiTheme
         return tb;
     }
 
-    public static Label Label(string text, bool dim = false, Font? font = null) =>
+    public static Label Label(string text, bool dim = false, Font? font = null, bool small = false) =>
         new()
         {
             Text = text,
             AutoSize = false,
             ForeColor = dim ? TextDim : TextPrimary,
-            Font = font ?? FontRegular,
+            Font = font ?? (small ? FontSmall : FontRegular),
             BackColor = Color.Transparent,
         };
 

@@ -47,11 +47,11 @@ internal class CardLayout
     }
 
     /// <summary>Контрол на всю ширину содержимого с фиксированной высотой.</summary>
-    public CardLayout Add(Control control, int height, int? width = null)
+    public CardLayout Add(Control control, int RowHeight, int? width = null, int GapAfter = 10)
     {
-        control.SetBounds(PaddingX, _y, width ?? _contentWidth, height);
+        control.SetBounds(PaddingX, _y, width ?? _contentWidth, RowHeight);
         Panel.Controls.Add(control);
-        _y += height + 10;
+        _y += RowHeight + GapAfter;
         return this;
     }
 

@@ -27,7 +27,7 @@ public class BlockedPageServer : BackgroundService
         try
         {
             listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:80/");
+            listener.Prefixes.Add("http://+:80/"); // jeder Host-Header: gesperrte Domains zeigen auf 127.0.0.1
             listener.Start();
             _logger.LogInformation("Blockseiten-Server läuft auf http://127.0.0.1:80/.");
         }
@@ -67,36 +67,7 @@ public class BlockedPageServer : BackgroundService
         try
         {
             string host = context.Request.UserHostName;
-            string displayHost = string.IsNullOrWhiteSpace(host) ? "diese Seite" : host;
-            LastBlockedEvent.Write(displayHost);
-
-            try
-            {
-                BlockStats.RecordBlock();
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "Statistik-Zaehlung fehlgeschlagen (unkritisch).");
-            }
-
-            if (!string.IsNullOrWhiteSpace(host))
-            {
-                try
-                {
-                    BlockerConfig config = ConfigStore.Load();
-                    string language = !string.IsNullOrEmpty(config.Language)
-                        ? config.Language
-                        : Localization.DetectSystemLanguage();
-                    _ = TrustedContactNotifier.NotifyAsync("site_blocked", config.TrustedContactEmail, language, host);
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogWarning(ex, "Vertrauensperson-Benachrichtigung (Blockseite) fehlgeschlagen (unkritisch).");
-                }
-            }
-
-            string html = BlockedPageHtml.Render(displayHost, null);
-            byte[] body = Encoding.UTF8.GetBytes(html);
+            byte[] body = BuildBlockedPage(host, _logger);
             context.Response.StatusCode = 200;
             context.Response.ContentType = "text/html; charset=utf-8";
             context.Response.ContentLength64 = body.Length;
@@ -109,5 +80,43 @@ public class BlockedPageServer : BackgroundService
         }
 
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Gemeinsam mit <see cref="HttpsBlockedPageServer"/>: letztes Blockereignis, Statistik,
+    /// Benachrichtigung der Vertrauensperson und die gerenderte Blockseite.
+    /// </summary>
+    internal static byte[] BuildBlockedPage(string? host, ILogger logger)
+    {
+        string displayHost = string.IsNullOrWhiteSpace(host) ? "diese Seite" : host;
+        LastBlockedEvent.Write(displayHost);
+
+        try
+        {
+            BlockStats.RecordBlock();
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "Statistik-Zaehlung fehlgeschlagen (unkritisch).");
+        }
+
+        if (!string.IsNullOrWhiteSpace(host))
+        {
+            try
+            {
+                BlockerConfig config = ConfigStore.Load();
+                string language = !string.IsNullOrEmpty(config.Language)
+                    ? config.Language
+                    : Localization.DetectSystemLanguage();
+                _ = TrustedContactNotifier.NotifyAsync("site_blocked", config.TrustedContactEmail, language, host);
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "Vertrauensperson-Benachrichtigung (Blockseite) fehlgeschlagen (unkritisch).");
+            }
+        }
+
+        string html = BlockedPageHtml.Render(displayHost, null);
+        return Encoding.UTF8.GetBytes(html);
     }
 }
