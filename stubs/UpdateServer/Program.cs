@@ -21,9 +21,8 @@ var cert = X509CertificateLoader.LoadPkcs12(tmp.Export(X509ContentType.Pfx), nul
 var pem = Path.Combine(root, "updates.example.pem");
 File.WriteAllText(pem, tmp.ExportCertificatePem() + "\n");
 
-var port = int.TryParse(Environment.GetEnvironmentVariable("UPDATE_SERVER_PORT"), out var p) ? p : 443;
 var builder = WebApplication.CreateBuilder();
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse("127.0.0.2"), port, o => o.UseHttps(cert)));
+builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse("127.0.0.2"), 443, o => o.UseHttps(cert)));
 var app = builder.Build();
 
 // Liefert eine Datei unterhalb des Ordners; nichts ausserhalb davon.
@@ -53,7 +52,7 @@ app.MapPost("/api/notify", async (HttpRequest r) =>
     return Results.Ok();
 });
 
-app.Logger.LogInformation("Lausche auf https://127.0.0.2:{Port}, Zertifikat: {Pem}", port, pem);
+app.Logger.LogInformation("Lausche auf https://127.0.0.2:443, Zertifikat: {Pem}", pem);
 app.Run();
 return 0;
 
