@@ -127,6 +127,7 @@ public class IpcTests : TestEnvironment
         await SetPasswordAsync();
 
         Assert.Equal("WRONG_PASSWORD", (await Send(IpcRequestType.Uninstall, "falsch")).Error);
+        Assert.Equal("WRONG_PASSWORD", (await Send(IpcRequestType.SetTrustedContact)).Error);
         Assert.Equal("WRONG_PASSWORD", (await IpcClient.SendAsync(new IpcRequest
         {
             Type = IpcRequestType.SetPassword, OldPassword = "falsch", NewPassword = "anderes123",

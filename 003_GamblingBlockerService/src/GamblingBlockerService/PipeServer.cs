@@ -95,6 +95,7 @@ public class PipeServer : BackgroundService
         switch (request.Type)
         {
             case IpcRequestType.SetPassword or IpcRequestType.RemovePassword or IpcRequestType.RemoveDomain or IpcRequestType.Uninstall
+                or IpcRequestType.SetTrustedContact
                 when Refusal() is { } refusal:
                 return Fail(refusal);
             case IpcRequestType.GetState:
@@ -118,7 +119,6 @@ public class PipeServer : BackgroundService
                 config.PasswordHash = config.PasswordSalt = null;
                 break;
             case IpcRequestType.SetTrustedContact:
-                if (config.LockMode == LockMode.Permanent) return Fail("PERMANENT_LOCK");
                 string email = request.TrustedContactEmail?.Trim() ?? "";
                 if (email.Length > 0 && !EmailPattern.IsMatch(email)) return Fail("INVALID_EMAIL");
                 config.TrustedContactEmail = email.Length > 0 ? email : null;

@@ -490,10 +490,22 @@ public class SettingsForm : Form
     private async Task SaveTrustedContactAsync()
     {
         var email = _trustedEmailBox.Text.Trim();
+        var status = await IpcClient.SendAsync(new IpcRequest { Type = IpcRequestType.GetStatus });
+        var password = "";
+        if (status.LockMode == LockMode.Password)
+        {
+            password = Prompt(Localization.T("trustedContactPasswordPrompt"));
+            if (string.IsNullOrEmpty(password))
+            {
+                return;
+            }
+        }
+
         var response = await IpcClient.SendAsync(new IpcRequest
         {
             Type = IpcRequestType.SetTrustedContact,
-            TrustedContactEmail = email
+            TrustedContactEmail = email,
+            Password = password
         });
         if (response.Ok)
         {
