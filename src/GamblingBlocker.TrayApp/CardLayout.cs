@@ -47,11 +47,11 @@ internal class CardLayout
     }
 
     /// <summary>Контрол на всю ширину содержимого с фиксированной высотой.</summary>
-    public CardLayout Add(Control control, int RowHeight, int? width = null, int GapAfter = 10)
+    public CardLayout Add(Control control, int rowHeight, int? width = null, int gapAfter = 10)
     {
-        control.SetBounds(PaddingX, _y, width ?? _contentWidth, RowHeight);
+        control.SetBounds(PaddingX, _y, width ?? _contentWidth, rowHeight);
         Panel.Controls.Add(control);
-        _y += RowHeight + GapAfter;
+        _y += rowHeight + gapAfter;
         return this;
     }
 

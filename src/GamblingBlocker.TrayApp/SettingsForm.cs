@@ -149,7 +149,7 @@ public class SettingsForm : Form
     {
         var captionLabel = UiTheme.Label(caption, small: true);
         dot.AutoSize = false;
-        layout.Add(WrapRow(captionLabel, dot, text), RowHeight: 24);
+        layout.Add(WrapRow(captionLabel, dot, text), rowHeight: 24);
     }
 
     private static Control WrapRow(Label caption, Label dot, Label text)
@@ -169,7 +169,7 @@ public class SettingsForm : Form
         return new CardLayout(CardWidth)
             .AddTitle(Localization.T("languageCardTitle"))
             .AddText(Localization.T("languageHint"), true, 20)
-            .Add(_languageSelect, RowHeight: 26)
+            .Add(_languageSelect, rowHeight: 26)
             .Build();
     }
 
@@ -179,15 +179,15 @@ public class SettingsForm : Form
             .AddTitle(Localization.T("passwordCardTitle"))
             .AddText(Localization.T("passwordHint"), true, 20)
             .AddText(Localization.T("oldPasswordLabel"), true, 16)
-            .Add(_oldPasswordBox, RowHeight: 28)
+            .Add(_oldPasswordBox, rowHeight: 28)
             .AddText(Localization.T("newPasswordLabel"), true, 16)
-            .Add(_newPasswordBox, RowHeight: 28)
-            .Add(_setPasswordButton, RowHeight: 34)
+            .Add(_newPasswordBox, rowHeight: 28)
+            .Add(_setPasswordButton, rowHeight: 34)
             .AddSpace(4)
             .AddText(Localization.T("removePasswordLabel"), true, 16)
-            .Add(_removePasswordBox, RowHeight: 28)
-            .Add(_removePasswordButton, RowHeight: 34)
-            .Add(_passwordMsg, RowHeight: 20)
+            .Add(_removePasswordBox, rowHeight: 28)
+            .Add(_removePasswordButton, rowHeight: 34)
+            .Add(_passwordMsg, rowHeight: 20)
             .Build();
     }
 
@@ -196,9 +196,9 @@ public class SettingsForm : Form
         return new CardLayout(CardWidth)
             .AddTitle(Localization.T("permanentCardTitle"))
             .AddText(Localization.T("permanentHint"), true, 60)
-            .Add(_permanentConfirmBox, RowHeight: 28)
-            .Add(_permanentButton, RowHeight: 34)
-            .Add(_permanentMsg, RowHeight: 20)
+            .Add(_permanentConfirmBox, rowHeight: 28)
+            .Add(_permanentButton, rowHeight: 34)
+            .Add(_permanentMsg, rowHeight: 20)
             .Build();
     }
 
@@ -206,11 +206,11 @@ public class SettingsForm : Form
     {
         var layout = new CardLayout(CardWidth)
             .AddTitle(Localization.T("domainsCardTitle"))
-            .Add(_curatedCountLabel, RowHeight: 20);
+            .Add(_curatedCountLabel, rowHeight: 20);
 
         layout.AddRow(_addDomainBox, layout.ContentWidth - 130, _addDomainButton, 118, 28);
-        layout.Add(_domainList, RowHeight: 220);
-        layout.Add(_removeDomainButton, RowHeight: 34, GapAfter: 220);
+        layout.Add(_domainList, rowHeight: 220);
+        layout.Add(_removeDomainButton, rowHeight: 34, gapAfter: 220);
 
         return layout.Build();
     }
@@ -220,9 +220,9 @@ public class SettingsForm : Form
         return new CardLayout(CardWidth)
             .AddTitle(Localization.T("trustedContactCardTitle"))
             .AddText(Localization.T("trustedContactHint"), true, 40)
-            .Add(_trustedEmailBox, RowHeight: 28)
-            .Add(_saveTrustedButton, RowHeight: 34)
-            .Add(_trustedMsg, RowHeight: 20)
+            .Add(_trustedEmailBox, rowHeight: 28)
+            .Add(_saveTrustedButton, rowHeight: 34)
+            .Add(_trustedMsg, rowHeight: 20)
             .Build();
     }
 
@@ -230,7 +230,7 @@ public class SettingsForm : Form
     {
         return new CardLayout(CardWidth)
             .AddTitle(Localization.T("statisticsCardTitle"))
-            .Add(_statisticsSummaryLabel, RowHeight: 40)
+            .Add(_statisticsSummaryLabel, rowHeight: 40)
             .Build();
     }
 
