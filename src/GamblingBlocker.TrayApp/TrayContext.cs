@@ -32,7 +32,7 @@ public class TrayContext : ApplicationContext
             openSettingsEvent,
             (_, _) => _invokeTarget.BeginInvoke(new Action(OpenSettings)),
             null,
-            -1,
+            Timeout.Infinite,
             executeOnlyOnce: false);
 
         _openSettingsMenuItem = new ToolStripMenuItem(Localization.T("trayMenuOpenSettings"));
