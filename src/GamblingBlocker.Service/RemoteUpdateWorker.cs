@@ -71,7 +71,7 @@ public partial class RemoteUpdateWorker : BackgroundService
 
     // 1000 far exceeds real list sizes (tens to low hundreds) - this only
     // guards against a broken/hostile file making the cache and the watched
-    // hosts file grow without bound, per the spec's plausibility caps.
+    // hosts file grow without bound, as a plausibility cap.
     private const int MaxDomains = 1000;
 
     // A single update adding more than this many *new* domains at once (and
